@@ -16,7 +16,7 @@ namespace Linenotify
             string YourToken = args[0];
             //Concatenate Message
             String Message = args[1] + " " + args[2];
-            string Url = "https://notify-api.line.me/api/notify";
+            string Url = Environment.GetEnvironmentVariable("LINENOTIFY_URL") ?? "https://notify-api.line.me/api/notify";
 
             // Calculate Builder Time
             //First Check Time Validation
@@ -33,8 +33,8 @@ namespace Linenotify
             DateTime Start = new DateTime(2018, 12, 20, ParsedTimearray[0], ParsedTimearray[1], ParsedTimearray[2]);
             TimeSpan Interval = new DateTime(2018, 12, 20, End.Hour, End.Minute, End.Second) - Start;
 
-            string sIP = "10.57.194.103";
-            int iIP = 3128;
+            string sIP = Environment.GetEnvironmentVariable("LINENOTIFY_PROXY_IP") ?? "10.57.194.103";
+            int iIP = int.Parse(Environment.GetEnvironmentVariable("LINENOTIFY_PROXY_PORT") ?? "3128");
 
             WebProxy proxy = new WebProxy(sIP, iIP);
             if (args.Length > 6)
