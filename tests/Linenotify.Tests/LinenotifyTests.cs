@@ -17,13 +17,22 @@ public class LinenotifyTests
         return port;
     }
 
-    // Runs Linenotify.dll as a user does, against the LINE Notify stand-in on notifyPort.
-    static string Run(int notifyPort, int proxyPort, params string[] args)
+    // Each test gets its own LINE Notify stand-in.
+    readonly int port = FreePort();
+    readonly LineNotifyStub notify;
+
+    public LinenotifyTests()
+    {
+        notify = new LineNotifyStub(port);
+    }
+
+    // Runs Linenotify.dll as a user does, against this test's LINE Notify stand-in.
+    string Run(int proxyPort, params string[] args)
     {
         ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Linenotify.dll"));
         foreach (string arg in args) start.ArgumentList.Add(arg);
-        start.Environment["LINENOTIFY_URL"] = "http://127.0.0.1:" + notifyPort + "/api/notify";
+        start.Environment["LINENOTIFY_URL"] = "http://127.0.0.1:" + port + "/api/notify";
         start.Environment["LINENOTIFY_PROXY_IP"] = "127.0.0.1";
         start.Environment["LINENOTIFY_PROXY_PORT"] = proxyPort.ToString();
         using Process process = Process.Start(start)!;
@@ -40,9 +49,7 @@ public class LinenotifyTests
     [InlineData("12:00-00")]
     public void WrongStartTimeStopsBeforeSending(string time)
     {
-        int port = FreePort();
-        LineNotifyStub notify = new LineNotifyStub(port);
-        string output = Run(port, FreePort(), "TOKEN", "hello", "world", time, "+T");
+        string output = Run(FreePort(), "TOKEN", "hello", "world", time, "+T");
         Assert.Equal(time + "\nWrong Time parameter\n", output);
         Assert.Empty(notify.Delivered);
     }
@@ -50,15 +57,17 @@ public class LinenotifyTests
     [Fact]
     public void SendsMessageAndPrintsAnswer()
     {
-        int port = FreePort();
-        LineNotifyStub notify = new LineNotifyStub(port);
-        string output = Run(port, FreePort(), "TOKEN", "hello", "world");
+        string output = Run(FreePort(), "TOKEN", "hello", "world");
         Assert.Equal("{\"status\":200,\"message\":\"ok\"}\n", output);
         Assert.Equal(new[] { "TOKEN", "hello world" }, Assert.Single(notify.Delivered));
     }
 
-    static void AssertBuildTime(string message, string start)
+    // The message "build done", then the build time since start.
+    void AssertBuildReport(string start)
     {
+        Assert.Equal(2, notify.Delivered.Count);
+        Assert.Equal("build done", notify.Delivered[0][1]);
+        string message = notify.Delivered[1][1];
         Assert.StartsWith("Build Time: ", message);
         TimeSpan expected = DateTime.Now.TimeOfDay - TimeSpan.Parse(start);
         TimeSpan reported = TimeSpan.Parse(message.Substring(12));
@@ -70,23 +79,17 @@ public class LinenotifyTests
     [InlineData("13:24:35")]
     public void PostsBuildTimeWithPlusT(string start)
     {
-        int port = FreePort();
-        LineNotifyStub notify = new LineNotifyStub(port);
-        Run(port, FreePort(), "TOKEN", "build", "done", start, "+T");
-        Assert.Equal(2, notify.Delivered.Count);
-        Assert.Equal("build done", notify.Delivered[0][1]);
-        AssertBuildTime(notify.Delivered[1][1], start);
+        Run(FreePort(), "TOKEN", "build", "done", start, "+T");
+        AssertBuildReport(start);
     }
 
     [Fact]
     public void SendsBothPostsThroughProxyWithAccount()
     {
-        int port = FreePort(), proxyPort = FreePort();
-        LineNotifyStub notify = new LineNotifyStub(port);
+        int proxyPort = FreePort();
         ProxyStub proxy = new ProxyStub(proxyPort, "alice", "s3cret");
-        Run(port, proxyPort, "TOKEN", "build", "done", "1:02:03", "+T", "alice", "s3cret");
+        Run(proxyPort, "TOKEN", "build", "done", "1:02:03", "+T", "alice", "s3cret");
         Assert.Equal(2, proxy.Forwarded.Count);
-        Assert.Equal("build done", notify.Delivered[0][1]);
-        AssertBuildTime(notify.Delivered[1][1], "1:02:03");
+        AssertBuildReport("1:02:03");
     }
 }
