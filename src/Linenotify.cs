@@ -34,9 +34,9 @@ namespace Linenotify
             TimeSpan Interval = new DateTime(2018, 12, 20, End.Hour, End.Minute, End.Second) - Start;
 
             string sIP = Environment.GetEnvironmentVariable("LINENOTIFY_PROXY_IP") ?? "10.57.194.103";
-            int iIP = int.Parse(Environment.GetEnvironmentVariable("LINENOTIFY_PROXY_PORT") ?? "3128");
+            int iPort = int.Parse(Environment.GetEnvironmentVariable("LINENOTIFY_PROXY_PORT") ?? "3128");
 
-            WebProxy proxy = new WebProxy(sIP, iIP);
+            WebProxy proxy = new WebProxy(sIP, iPort);
             if (args.Length > 6)
             {
                 string Account = args[5];
