@@ -9,7 +9,6 @@ namespace Linenotify
         static void Main(string[] args)
         {
             int[] ParsedTimearray = new int[3];
-            string[] localargs = args;
             bool Login = false;
             // Sending messages to the target that is associated with the token.
             // arg[0] have been filled with the token
@@ -23,7 +22,7 @@ namespace Linenotify
 
             if (args.Length >= 4)
             {
-                if (ValidtimeCheckandAdjust(localargs, ParsedTimearray) != true)
+                if (ValidtimeCheckandAdjust(args, ParsedTimearray) != true)
                 {
                     System.Console.WriteLine("Wrong Time parameter");
                     Environment.Exit(0);
